@@ -38,7 +38,8 @@ namespace ALVOVIA.MicrosoftGraph.Email
         private const int MB_Size = 1048576;
         /// <summary>
         /// 3 * 1048576 = 3145728 bytes. BuildMessage embeds attachments below this size directly in
-        /// the message, and SendMailAsync sends attachments above it through an upload session.
+        /// the message, and SendMailAsync sends the others, from this size up, through an upload
+        /// session.
         /// </summary>
         private const int CUTOFF_FILE_SIZE = (3 * MB_Size);
         private readonly ILogger _logger;
@@ -260,8 +261,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 {
 
                     var isOver3mb = CUTOFF_FILE_SIZE;
-                    // 4 * 1024 * 1024 = 4194304 bytes per upload slice.
-                    var maxChunkSize = 4 * 1024 * 1024; // 4 MB
+                    // 12 * 320 * 1024 = 3932160 bytes per upload slice: the upload task takes only
+                    // multiples of 320 KiB, and this is the largest one under 4 MiB.
+                    var maxChunkSize = 12 * 320 * 1024; // 3.75 MB
                     var containsLargeFile = (emailMessage.Attachments?.Count > 0) && emailMessage.Attachments.Any(f => f.Data.Length > isOver3mb);
 
                     var graphClient = GetClient();
@@ -300,10 +302,10 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     {
                         foreach (var file in emailMessage.Attachments)
                         {
-                            // Picks only files strictly larger than 3145728 bytes. For example, a
-                            // 5242880-byte file takes this path, while a 1048576-byte file was
-                            // already embedded by BuildMessage.
-                            if (file.Data != null && file.Data.Length > 0 && file.Data.Length > CUTOFF_FILE_SIZE)
+                            // Picks the files of 3145728 bytes or more, which BuildMessage left out.
+                            // For example, a 5242880-byte file takes this path, while a
+                            // 1048576-byte file was already embedded by BuildMessage.
+                            if (file.Data != null && file.Data.Length > 0 && file.Data.Length >= CUTOFF_FILE_SIZE)
                             {
                                 var attachmentItem = new AttachmentItem
                                 {
@@ -326,9 +328,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
                                     // Keeps the upload starting at the first byte of the buffer.
                                     stream.Position = 0;
 
-                                    // The task splits the stream into 4194304-byte slices, so a
+                                    // The task splits the stream into 3932160-byte slices, so a
                                     // 5242880-byte file goes up as one full slice followed by a
-                                    // 1048576-byte slice.
+                                    // 1310720-byte slice.
                                     var largeFileUploadTask = new LargeFileUploadTask<FileAttachment>(uploadSession, stream, maxChunkSize);
 
                                     // No progress callback is passed, and each slice is tried up
@@ -618,7 +620,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 var message = new MailFolder
                 {
                     DisplayName = folder.DisplayName,
-                    IsHidden = folder.IsHidden,
+                    // Graph 3.7.0's MailFolder has no IsHidden, so the flag travels in
+                    // AdditionalData under Graph's name and the request still carries it.
+                    AdditionalData = new Dictionary<string, object> { { "isHidden", folder.IsHidden } },
                     ParentFolderId = folder.ParentFolderID
                 };
 
@@ -653,7 +657,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 // Reads the page of top-level folders that GetAsync returns. Each folder's
                 // ChildFolders is used only when Graph included it in this response.
                 var result = await GetClient().Users[folder.EmailID].MailFolders
-                .Request()
+                .Request(queryOptions)
                 .GetAsync();
 
 
@@ -889,7 +893,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (input.HasAttachments != null) list.Add(GetBoolFilter(input.HasAttachments, FilterColumns.HasAttachments));
                     if (input.DisplayName != null && !string.IsNullOrWhiteSpace(input.DisplayName.SearchValue)) list.Add(GetTextFilter(input.DisplayName, FilterColumns.DisplayName));
                     if (input.From != null && !string.IsNullOrWhiteSpace(input.From.SearchValue)) list.Add(GetTextFilter(input.From, FilterColumns.From));
-                    if (input.To != null && !string.IsNullOrWhiteSpace(input.To.SearchValue)) list.Add(GetTextFilter(input.To, FilterColumns.To));
+                    // Recipients are the collection toRecipients, so the address test is a lambda
+                    // over it with the range variable r, written in FilterColumns.To as r/....
+                    if (input.To != null && !string.IsNullOrWhiteSpace(input.To.SearchValue)) list.Add($"toRecipients/Any(r: {GetTextFilter(input.To, FilterColumns.To)})");
                     if (input.Subject != null && !string.IsNullOrWhiteSpace(input.Subject.SearchValue)) list.Add(GetTextFilter(input.Subject, FilterColumns.Subject));
                     // A date range is added when either bound is set. When both are set, the two
                     // comparisons are joined by and.
@@ -914,7 +920,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
             public const string ExtendedPropertyValue = "ep/value";
             public const string HasAttachments = "hasAttachments";
             public const string From = "from/emailAddress/address";
-            public const string To = "to/emailAddress/address";
+            public const string To = "r/emailAddress/address";
             public const string ReceivedDateTime = "receivedDateTime";
             public const string SentDate = "sentDateTime";
             public const string IsRead = "isRead";
@@ -1188,9 +1194,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
         }
 
         /// <summary>
-        /// Creates a reply, reply-all or forward draft of message Id through Graph's create
-        /// actions, carrying the subject, body and recipients that BuildMessage put into message.
-        /// Result holds the new draft's id. IsSuccess becomes true only when Graph returns a draft
+        /// Creates a reply, reply-all or forward draft of message RelativeId through Graph's create
+        /// actions, carrying the subject, body and recipients that BuildMessage put into message,
+        /// and sends that draft. Result holds the new draft's id. IsSuccess becomes true only when Graph returns a draft
         /// with an id, so any other MessageType returns an unsuccessful output with no error text.
         /// </summary>
         private async Task<EmailOutput<string>> SendReplyAsync(EmailMessageBase emailMessage)
@@ -1204,7 +1210,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
 
                 if (emailMessage.MessageType == MessageTypes.Reply)
                 {
-                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id]
+                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.RelativeId]
                         .CreateReply(message)
                         .Request()
                         .PostAsync();
@@ -1212,14 +1218,14 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (rspns != null && !string.IsNullOrWhiteSpace(rspns.Id))
                     {
                         result.Result = rspns.Id;
-                        await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id].Send()
+                        await GetClient().Users[emailMessage.FromEmailID].Messages[rspns.Id].Send()
                             .Request(null).PostAsync();
                         result.IsSuccess = true;
                     }
                 }
                 else if (emailMessage.MessageType == MessageTypes.ReplyAll)
                 {
-                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id]
+                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.RelativeId]
                         .CreateReplyAll(message)
                         .Request()
                         .PostAsync();
@@ -1227,7 +1233,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (rspns != null && !string.IsNullOrWhiteSpace(rspns.Id))
                     {
                         result.Result = rspns.Id;
-                        await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id].Send()
+                        await GetClient().Users[emailMessage.FromEmailID].Messages[rspns.Id].Send()
                             .Request(null).PostAsync();
                         result.IsSuccess = true;
                     }
@@ -1236,7 +1242,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 {
                     // Forward passes null for the separate recipient argument; the recipients are
                     // the ones BuildMessage placed on message.
-                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id]
+                    var rspns = await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.RelativeId]
                         .CreateForward(null, message)
                         .Request()
                         .PostAsync();
@@ -1244,7 +1250,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (rspns != null && !string.IsNullOrWhiteSpace(rspns.Id))
                     {
                         result.Result = rspns.Id;
-                        await GetClient().Users[emailMessage.FromEmailID].Messages[emailMessage.Id].Send()
+                        await GetClient().Users[emailMessage.FromEmailID].Messages[rspns.Id].Send()
                             .Request(null).PostAsync();
                         result.IsSuccess = true;
                     }
