@@ -893,8 +893,8 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (input.HasAttachments != null) list.Add(GetBoolFilter(input.HasAttachments, FilterColumns.HasAttachments));
                     if (input.DisplayName != null && !string.IsNullOrWhiteSpace(input.DisplayName.SearchValue)) list.Add(GetTextFilter(input.DisplayName, FilterColumns.DisplayName));
                     if (input.From != null && !string.IsNullOrWhiteSpace(input.From.SearchValue)) list.Add(GetTextFilter(input.From, FilterColumns.From));
-                    // Recipients are the collection toRecipients, so the address test is a lambda
-                    // over it with the range variable r, written in FilterColumns.To as r/....
+                    // Recipients are the collection toRecipients, so the address test is an Any
+                    // over it with the range variable r, which FilterColumns.To starts with.
                     if (input.To != null && !string.IsNullOrWhiteSpace(input.To.SearchValue)) list.Add($"toRecipients/Any(r: {GetTextFilter(input.To, FilterColumns.To)})");
                     if (input.Subject != null && !string.IsNullOrWhiteSpace(input.Subject.SearchValue)) list.Add(GetTextFilter(input.Subject, FilterColumns.Subject));
                     // A date range is added when either bound is set. When both are set, the two
@@ -1196,8 +1196,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
         /// <summary>
         /// Creates a reply, reply-all or forward draft of message RelativeId through Graph's create
         /// actions, carrying the subject, body and recipients that BuildMessage put into message,
-        /// and sends that draft. Result holds the new draft's id. IsSuccess becomes true only when Graph returns a draft
-        /// with an id, so any other MessageType returns an unsuccessful output with no error text.
+        /// and sends that draft. Result holds the new draft's id. IsSuccess becomes true only when
+        /// Graph returns a draft with an id, so any other MessageType returns an unsuccessful output
+        /// with no error text.
         /// </summary>
         private async Task<EmailOutput<string>> SendReplyAsync(EmailMessageBase emailMessage)
         {

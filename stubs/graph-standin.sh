@@ -16,7 +16,7 @@ if [ ! -f "$cert.crt" ]; then
 fi
 if ! cmp -s "$cert.crt" /usr/local/share/ca-certificates/graph-standin.crt; then
   cp "$cert.crt" /usr/local/share/ca-certificates/graph-standin.crt
-  update-ca-certificates >/dev/null
+  update-ca-certificates >/dev/null 2>&1
 fi
 
 if curl -s -o /dev/null "$url/"; then
@@ -33,7 +33,7 @@ else
     sleep 1
   done
   if [ $# -gt 0 ]; then
-    trap 'kill "$pid"' EXIT
+    trap 'kill "$pid"; wait "$pid" || true' EXIT
   else
     echo "graph-standin: running at $url (pid $pid; stop it with: kill $pid)"
   fi

@@ -57,13 +57,6 @@ class Filter
 
     private Func<Scope, bool> Term()
     {
-        if (Peek("("))
-        {
-            _at++;
-            var inner = And();
-            Expect(")");
-            return inner;
-        }
         var word = Next();
         if (Peek("("))
         {
@@ -113,7 +106,7 @@ class Filter
             return token == "true";
         if (Regex.IsMatch(token, @"^\d{4}-\d{2}-\d{2}"))
             return DateTimeOffset.Parse(token, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
-        return double.Parse(token, CultureInfo.InvariantCulture);
+        throw new FormatException($"Invalid filter clause: '{token}' is not a value.");
     }
 
     private static int? Compare(JsonNode node, object literal)
@@ -127,10 +120,8 @@ class Filter
             case DateTimeOffset date:
                 return value.TryGetValue(out string text) && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var stored)
                     ? stored.CompareTo(date) : null;
-            case string s:
-                return value.TryGetValue(out string t) ? string.Compare(t, s, StringComparison.OrdinalIgnoreCase) : null;
             default:
-                return value.TryGetValue(out double n) ? n.CompareTo((double)literal) : null;
+                return value.TryGetValue(out string t) ? string.Compare(t, (string)literal, StringComparison.OrdinalIgnoreCase) : null;
         }
     }
 

@@ -79,7 +79,7 @@ class Store
     }
 
     /// <summary>
-    /// One page of items under "value", after $filter, $skip and $top (10 by default), each
+    /// One page of items under "value", after $filter, $skip and $top (all by default), each
     /// rendered with $select and $expand, and an @odata.nextLink carrying $skip while more remain.
     /// </summary>
     public static IResult List(IEnumerable<JsonObject> items, HttpRequest request)
@@ -92,7 +92,7 @@ class Store
         }
         var all = items.ToList();
         var skip = int.TryParse(query["$skip"], out var s) ? s : 0;
-        var top = int.TryParse(query["$top"], out var t) ? t : 10;
+        var top = int.TryParse(query["$top"], out var t) ? t : all.Count;
         var page = new JsonObject { ["value"] = new JsonArray(all.Skip(skip).Take(top).Select(i => (JsonNode)Render(i, query)).ToArray()) };
         if (skip + top < all.Count)
             page["@odata.nextLink"] = $"{request.Scheme}://{request.Host}{request.Path}" + QueryString.Create(query
@@ -189,7 +189,6 @@ class Mailbox
     public JsonObject RenderFolder(JsonObject folder)
     {
         var output = (JsonObject)folder.DeepClone();
-        output["childFolderCount"] = Folders.Count(f => (string)f["parentFolderId"] == (string)folder["id"]);
         output["totalItemCount"] = InFolder(folder).Count();
         output["unreadItemCount"] = InFolder(folder).Count(m => (bool?)m["isRead"] != true);
         return output;
