@@ -90,15 +90,16 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 if (string.IsNullOrWhiteSpace(input.UniqueID)) subscription.ClientState = Guid.NewGuid().ToString();
                 else subscription.ClientState = input.UniqueID;
 
-                // With no MailFolderId the Inbox of the signed-in 'me' mailbox is watched;
-                // otherwise the path names the Inbox of the user given by EmailID.
+                // The client signs in as the application, for which Graph refuses 'me' paths, so
+                // the path names the user given by EmailID: with no MailFolderId that user's Inbox
+                // is watched, otherwise the folder MailFolderId.
                 if (string.IsNullOrWhiteSpace(input.MailFolderId))
                 {
-                    subscription.Resource = "me/mailFolders('Inbox')/messages";
+                    subscription.Resource = $"users/{input.EmailID}/mailFolders('Inbox')/messages";
                 }
                 else
                 {
-                    subscription.Resource = $"users/{input.EmailID}/mailFolders('Inbox')/messages";
+                    subscription.Resource = $"users/{input.EmailID}/mailFolders('{input.MailFolderId}')/messages";
                 }
 
                 // Exactly one change type is set; a SubscriptionType outside these three leaves
@@ -264,7 +265,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     // 12 * 320 * 1024 = 3932160 bytes per upload slice: the upload task takes only
                     // multiples of 320 KiB, and this is the largest one under 4 MiB.
                     var maxChunkSize = 12 * 320 * 1024; // 3.75 MB
-                    var containsLargeFile = (emailMessage.Attachments?.Count > 0) && emailMessage.Attachments.Any(f => f.Data.Length > isOver3mb);
+                    var containsLargeFile = (emailMessage.Attachments?.Count > 0) && emailMessage.Attachments.Any(f => f.Data?.Length > isOver3mb);
 
                     var graphClient = GetClient();
                     var saveToSentItem = false;

@@ -13,8 +13,10 @@ namespace ALVOVIA.MicrosoftGraph.Email.Tests
     {
         private readonly StandInClient _client = new StandInClient();
 
-        [Fact]
-        public void MessageSubsription_succeeds_when_the_notification_url_answers_the_validation()
+        [Theory]
+        [InlineData(null, "Inbox")]
+        [InlineData("sentitems", "sentitems")]
+        public void MessageSubsription_watches_the_users_folder_when_the_notification_url_answers_the_validation(string mailFolderId, string watched)
         {
             using var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:7444/");
@@ -28,16 +30,19 @@ namespace ALVOVIA.MicrosoftGraph.Email.Tests
                 context.Response.Close();
             });
 
+            var uniqueID = Tag();
             var output = _client.MessageSubsription(new SubsriptionInput
             {
                 NotificationUrl = "http://localhost:7444/",
                 ExpiryInMinutes = 60,
                 SubscriptionType = SubscriptionTypes.Created,
+                UniqueID = uniqueID,
                 EmailID = Adele,
-                MailFolderId = "inbox"
+                MailFolderId = mailFolderId
             });
 
             Assert.True(output.IsSuccess, output.ErrorMsg);
+            Assert.Equal($"users/{Adele}/mailFolders('{watched}')/messages", _client.SubscriptionResource(uniqueID));
         }
 
         [Fact]

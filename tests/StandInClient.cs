@@ -9,8 +9,8 @@ namespace ALVOVIA.MicrosoftGraph.Email.Tests
 {
     /// <summary>
     /// OfficeEmailClient created as a caller creates it, pointed at the Graph stand-in that
-    /// stubs/graph-standin.sh starts. Graph reads the stored attachments, which the library itself
-    /// never lists.
+    /// stubs/graph-standin.sh starts. Graph reads the stored attachments and subscriptions, which the
+    /// library itself never lists.
     /// </summary>
     public class StandInClient : OfficeEmailClient
     {
@@ -43,6 +43,9 @@ namespace ALVOVIA.MicrosoftGraph.Email.Tests
                 PageSize = 50,
                 Search = new EmailQueryBulider { Subject = new EmailTextQueryBulider { Type = EmailTextQueryTypes.Equal, SearchValue = subject } }
             }).Result.Messages;
+
+        public string SubscriptionResource(string clientState) =>
+            GetClient().Subscriptions.Request().GetAsync().Result.Single(s => s.ClientState == clientState).Resource;
 
         public List<FileAttachment> Attachments(string mailbox, string messageId) =>
             GetClient().Users[mailbox].Messages[messageId].Request().Expand("attachments").GetAsync().Result

@@ -42,10 +42,25 @@ app.MapGet("/v1.0/users", (HttpRequest request) =>
         return Store.List(store.Users, request);
 });
 
-// Graph checks notificationUrl by POSTing a validationToken to it and wants it back within 10 s.
+app.MapGet("/v1.0/subscriptions", (HttpRequest request) =>
+{
+    lock (store)
+        return Store.List(store.Subscriptions, request);
+});
+
+// Graph checks the resource, a folder's messages, which under an app-only token must name the
+// user, and notificationUrl, by POSTing a validationToken to it and wanting it back within 10 s.
 app.MapPost("/v1.0/subscriptions", async (HttpRequest request) =>
 {
     var subscription = await Store.Read(request);
+    var resource = Regex.Match((string)subscription["resource"] ?? "", @"^users/([^/]+)/mailFolders\('([^']+)'\)/messages$");
+    if (!resource.Success)
+        return Store.Error(400, "ExtensionError", ((string)subscription["resource"])?.StartsWith("me/") == true
+            ? "Operation: Create; Exception: [Status Code: BadRequest; Reason: /me request is only valid with delegated authentication flow.]"
+            : "Operation: Create; Exception: [Status Code: BadRequest; Reason: The resource is not a user's mail folder messages.]");
+    var found = store.Run(resource.Groups[1].Value, mailbox => mailbox.Folder(resource.Groups[2].Value) == null ? Store.NotFound("folder") : null);
+    if (found != null)
+        return found;
     var token = Store.NewId();
     var url = (string)subscription["notificationUrl"];
     try
