@@ -53,14 +53,15 @@ app.MapGet("/v1.0/subscriptions", (HttpRequest request) =>
 app.MapPost("/v1.0/subscriptions", async (HttpRequest request) =>
 {
     var subscription = await Store.Read(request);
-    var resource = Regex.Match((string)subscription["resource"] ?? "", @"^users/([^/]+)/mailFolders\('([^']+)'\)/messages$");
+    var path = (string)subscription["resource"] ?? "";
+    var resource = Regex.Match(path, @"^users/([^/]+)/mailFolders\('([^']+)'\)/messages$");
     if (!resource.Success)
-        return Store.Error(400, "ExtensionError", ((string)subscription["resource"])?.StartsWith("me/") == true
+        return Store.Error(400, "ExtensionError", path.StartsWith("me/")
             ? "Operation: Create; Exception: [Status Code: BadRequest; Reason: /me request is only valid with delegated authentication flow.]"
             : "Operation: Create; Exception: [Status Code: BadRequest; Reason: The resource is not a user's mail folder messages.]");
-    var found = store.Run(resource.Groups[1].Value, mailbox => mailbox.Folder(resource.Groups[2].Value) == null ? Store.NotFound("folder") : null);
-    if (found != null)
-        return found;
+    var missing = store.Run(resource.Groups[1].Value, mailbox => mailbox.Folder(resource.Groups[2].Value) == null ? Store.NotFound("folder") : null);
+    if (missing != null)
+        return missing;
     var token = Store.NewId();
     var url = (string)subscription["notificationUrl"];
     try
