@@ -777,7 +777,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
 
                 // Adds the category to the mailbox's master category list, the list that Outlook
                 // offers for tagging messages.
-                var categrory = await GetClient().Users[input.EmailID].Outlook.MasterCategories
+                await GetClient().Users[input.EmailID].Outlook.MasterCategories
                     .Request()
                     .AddAsync(new OutlookCategory
                     {
@@ -786,8 +786,6 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     });
 
                 output.IsSuccess = true;
-
-                color = null; categrory = null;
             }
             catch (Exception ex)
             {
@@ -829,15 +827,11 @@ namespace ALVOVIA.MicrosoftGraph.Email
                             DisplayName = category.DisplayName,
                             Color = color
                         });
-                        
-                        color = null;
                     }
 
                 }
 
                 output.IsSuccess = true;
-
-                rspns = null;
             }
             catch (Exception ex)
             {
