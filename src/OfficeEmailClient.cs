@@ -261,20 +261,17 @@ namespace ALVOVIA.MicrosoftGraph.Email
                 else
                 {
 
-                    var isOver3mb = CUTOFF_FILE_SIZE;
                     // 12 * 320 * 1024 = 3932160 bytes per upload slice: the upload task takes only
                     // multiples of 320 KiB, and this is the largest one under 4 MiB.
                     var maxChunkSize = 12 * 320 * 1024; // 3.75 MB
-                    var containsLargeFile = (emailMessage.Attachments?.Count > 0) && emailMessage.Attachments.Any(f => f.Data?.Length > isOver3mb);
+                    var containsLargeFile = (emailMessage.Attachments?.Count > 0) && emailMessage.Attachments.Any(f => f.Data?.Length > CUTOFF_FILE_SIZE);
 
                     var graphClient = GetClient();
                     var saveToSentItem = false;
 
-                    Message message = null;
-
                     // BuildMessage has already embedded every attachment under CUTOFF_FILE_SIZE.
                     // Larger ones are skipped there and uploaded after the draft exists.
-                    message = BuildMessage(emailMessage, message);
+                    var message = BuildMessage(emailMessage);
 
                     var msgID = emailMessage.Id;
                     var fromEmailID = "";
@@ -897,7 +894,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     if (input.ReceivedDateTime != null && (input.ReceivedDateTime.From != null || input.ReceivedDateTime.To != null)) list.Add(GetDateRangeFilter(input.ReceivedDateTime, FilterColumns.ReceivedDateTime));
                     if (input.SentDate != null && (input.SentDate.From != null || input.SentDate.To != null)) list.Add(GetDateRangeFilter(input.SentDate, FilterColumns.SentDate));
 
-                    output = string.Join($" {"and"} ", list);
+                    output = string.Join($" {Filters.And} ", list);
                 }
             }
             catch (Exception) { }
@@ -1084,7 +1081,6 @@ namespace ALVOVIA.MicrosoftGraph.Email
             // IsHtml is true only when a body is present and its content type is Html; a null Body
             // gives false.
             message.IsHtml = rspns.Body?.ContentType.GetValueOrDefault() == BodyType.Html;
-            message.Body = rspns.Body?.Content;
 
             message.Sender = GetEmailAddress(rspns.Sender);
             message.From = GetEmailAddress(rspns.From);
@@ -1102,14 +1098,11 @@ namespace ALVOVIA.MicrosoftGraph.Email
             // empty.
             message.Attachments = GetAttachmentList(rspns.Attachments);
 
-           
-            var propertyName = ExtendedProperty.Property;
-            
             if (rspns.SingleValueExtendedProperties != null)
             {
                 foreach (var p in rspns.SingleValueExtendedProperties)
                 {
-                    if(p.Id == propertyName)
+                    if(p.Id == ExtendedProperty.Property)
                         message.ExtendedProperty = p.Value; break;
                 }
             }
@@ -1200,9 +1193,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
             var result = new EmailOutput<string>();
             try
             {
-                Message message = null;
-
-                message = BuildMessage(emailMessage, message);
+                var message = BuildMessage(emailMessage);
 
                 if (emailMessage.MessageType == MessageTypes.Reply)
                 {
