@@ -154,19 +154,19 @@ namespace ALVOVIA.MicrosoftGraph.Email
             {
                 // Select limits each contact to its address list and display name. Only the single
                 // page that GetAsync returns is read.
-                var users = await GetClient().Users[input.EmailID].Contacts
+                var contacts = await GetClient().Users[input.EmailID].Contacts
                     .Request().Select(x => new { x.EmailAddresses, x.DisplayName })
                     .GetAsync();
-                if (users != null)
+                if (contacts != null)
                 {
                     // Flattens contacts into one EmailContactInfo per address, named from the
                     // address entry rather than the contact's DisplayName. A contact with two
                     // addresses yields two entries, and one with none yields nothing.
-                    foreach (var user in users)
+                    foreach (var contact in contacts)
                     {
-                        if (user.EmailAddresses.Count() > 0)
+                        if (contact.EmailAddresses.Count() > 0)
                         {
-                            foreach (var em in user.EmailAddresses)
+                            foreach (var em in contact.EmailAddresses)
                             {
                                 output.Result.Add(new EmailContactInfo { DisplayName = em.Name, EmailID = em.Address });
                             }
@@ -613,9 +613,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
 
             try
             {
-                var userCollection = GetClient().Users[folder.EmailID].MailFolders;
-
-                var message = new MailFolder
+                var mailFolder = new MailFolder
                 {
                     DisplayName = folder.DisplayName,
                     // Graph 3.7.0's MailFolder has no IsHidden, so the flag travels in
@@ -624,9 +622,9 @@ namespace ALVOVIA.MicrosoftGraph.Email
                     ParentFolderId = folder.ParentFolderID
                 };
 
-               await userCollection
+               await GetClient().Users[folder.EmailID].MailFolders
                 .Request()
-                .AddAsync(message);
+                .AddAsync(mailFolder);
 
                 output.IsSuccess = true;
             }
@@ -731,7 +729,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
             {
                 // Only DisplayName is set on the patch object, so the update renames the folder
                 // and sends no other property.
-                var mxx = new MailFolder()
+                var mailFolder = new MailFolder()
                 {
                     DisplayName = input.DisplayName
                 };
@@ -740,7 +738,7 @@ namespace ALVOVIA.MicrosoftGraph.Email
 
                 await GetClient().Users[input.EmailID].MailFolders[input.FolderID]
                .Request()
-               .UpdateAsync(mxx);
+               .UpdateAsync(mailFolder);
 
                 output.IsSuccess = true;
             }
@@ -1154,12 +1152,12 @@ namespace ALVOVIA.MicrosoftGraph.Email
             List<EmailAddressInfo> output = new List<EmailAddressInfo>();
             if (recipients != null)
             {
-                foreach (var toRecipient in recipients)
+                foreach (var recipient in recipients)
                 {
                     output.Add(new EmailAddressInfo
                     {
-                        Name = toRecipient.EmailAddress.Name,
-                        Address = toRecipient.EmailAddress.Address
+                        Name = recipient.EmailAddress.Name,
+                        Address = recipient.EmailAddress.Address
                     });
                 }
             }
